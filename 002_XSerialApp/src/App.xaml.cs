@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace XSerial.App;
+
+public partial class App : Application
+{
+}
