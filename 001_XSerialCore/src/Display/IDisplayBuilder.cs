@@ -8,7 +8,7 @@ namespace XSerial.Core.Display;
 public interface IDisplayBuilder
 {
     DisplayLineBuffer Lines { get; }
-    DisplayLine Pending { get; }
+    DisplayLine? Pending { get; }
     void Append(SessionRecord record);
     void Reset();
 }

@@ -12,9 +12,9 @@ public static class SentText
 
     public static List<string> Lines(ReadOnlySpan<byte> data)
     {
-        // Substituting incomplete sequences means a send that ends mid-character still shows a
-        // replacement instead of being dropped.
-        var decoder = new Utf8DisplayDecoder(substituteIncomplete: true);
+        // Controls other than CR, LF and TAB are shown as symbols, and Flush shows a send that ends
+        // mid-character as \xNN instead of dropping it.
+        var decoder = new Utf8DisplayDecoder(symbolizeControls: true);
         var text = new StringBuilder();
         decoder.Decode(data, text);
         decoder.Flush(text);

@@ -30,7 +30,7 @@ public sealed class TextLineBuilder(int lineCapacity) : IDisplayBuilder
     /// Incomplete UTF-8 is held back between records here, so a character split across reads
     /// decodes whole.
     /// </summary>
-    private readonly Utf8DisplayDecoder _decoder = new(substituteIncomplete: false);
+    private readonly Utf8DisplayDecoder _decoder = new(symbolizeControls: false);
     private readonly StringBuilder _decoded = new();
 
     private readonly StringBuilder _current = new();

@@ -4,14 +4,14 @@ namespace XSerial.Core.Sessions;
 public static class PortExclusivity
 {
     /// <summary>
-    /// A disconnected or reconnecting tab still holds its port, so another tab cannot take it in
-    /// the meantime.
+    /// A closing or reconnecting tab still holds its port, so another tab cannot take it in the
+    /// meantime.
     /// </summary>
     public static bool Holds(SessionState state)
-        => state == SessionState.Opening
+        => state == SessionState.Connecting
         || state == SessionState.Connected
-        || state == SessionState.Disconnected
-        || state == SessionState.Reconnecting;
+        || state == SessionState.Closing
+        || state == SessionState.WaitingReconnect;
 
     /// <summary>요청한 탭 외에 같은 포트를 보유한 탭의 ID 를 반환한다. 없으면 null.</summary>
     public static string? FindHolder(IReadOnlyList<PortHolder> tabs, string? portName, string? requesterTabId)
