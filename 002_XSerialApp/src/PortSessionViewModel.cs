@@ -248,7 +248,7 @@ public sealed class PortSessionViewModel : INotifyPropertyChanged, IAsyncDisposa
     /// <summary>창·명령이 부르는 단일 진입. 연결돼 있으면 끊고, 아니면 연결한다.</summary>
     public async Task ToggleConnectionAsync()
     {
-        if (State is SessionState.Connected or SessionState.Reconnecting)
+        if (State is SessionState.Connected or SessionState.WaitingReconnect)
         {
             await _session.DisconnectAsync();
             return;
@@ -388,7 +388,7 @@ public sealed class PortSessionViewModel : INotifyPropertyChanged, IAsyncDisposa
         for (var i = (int)Math.Max(0, lines.Count - added); i < lines.Count; i++)
         {
             var line = lines[i];
-            if (line.Kind == LineKind.Text)
+            if (line.Kind == LineKind.Data)
             {
                 Summary.Ingest(line.Text, line.Time);
             }
@@ -441,12 +441,12 @@ public sealed class PortSessionViewModel : INotifyPropertyChanged, IAsyncDisposa
         var brushKey = state switch
         {
             SessionState.Connected => "SuccessBrush",
-            SessionState.Reconnecting => "WarningBrush",
-            SessionState.Connecting or SessionState.Disconnecting => "AccentBrush",
+            SessionState.WaitingReconnect => "WarningBrush",
+            SessionState.Connecting or SessionState.Closing => "AccentBrush",
             _ => _lostWhileIdle ? "DangerBrush" : "TextDimBrush",
         };
         StateBrush = Resource(brushKey);
-        ConnectText = state is SessionState.Connected or SessionState.Reconnecting or SessionState.Disconnecting ? "끊기" : "연결";
+        ConnectText = state is SessionState.Connected or SessionState.WaitingReconnect or SessionState.Closing ? "끊기" : "연결";
         CanEditSettings = state is SessionState.Idle;
         CanSend = state is SessionState.Connected;
     }
@@ -464,7 +464,7 @@ public sealed class PortSessionViewModel : INotifyPropertyChanged, IAsyncDisposa
         var suffix = _session.State switch
         {
             SessionState.Connected => $" · {_session.Settings?.BaudRate}",
-            SessionState.Reconnecting => " · 재연결 대기",
+            SessionState.WaitingReconnect => " · 재연결 대기",
             SessionState.Connecting => " · 연결 중",
             _ => string.Empty,
         };

@@ -50,7 +50,7 @@ public partial class PortView : UserControl
         // OnFrame handler on the shared timer.
         _timer.Tick += (_, _) => OnFrame();
         _timer.Start();
-        if (_vm?.State == SessionState.Ready)
+        if (_vm?.State == SessionState.Connected)
         {
             SendBox.Focus();
         }
