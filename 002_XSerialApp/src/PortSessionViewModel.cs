@@ -492,6 +492,12 @@ public sealed class PortSessionViewModel : INotifyPropertyChanged, IAsyncDisposa
     {
         _builder = NewBuilder();
         _lastLineTotal = 0;
+        // The text view re-reads lines the summary has already taken in, so the summary starts over.
+        if (_builder is TextLineBuilder)
+        {
+            Summary.Clear();
+        }
+
         // Re-reading starts at whichever is later, the last Clear or the oldest record still held,
         // so a view rebuilt after a clear shows nothing from before it, and records the store has
         // evicted are skipped instead of leaving a gap that looks like a stall.

@@ -78,8 +78,10 @@ public sealed class ShellViewModel : INotifyPropertyChanged
     public async Task CloseTabAsync(PortSessionViewModel tab)
     {
         int index = Tabs.IndexOf(tab);
+        // Read first: the tab strip clears the selection as soon as the tab is removed.
+        bool wasSelected = Selected == tab;
         Tabs.Remove(tab);
-        if (Selected == tab)
+        if (wasSelected)
         {
             Selected = Tabs.Count == 0 ? null : Tabs[Math.Min(index, Tabs.Count - 1)];
         }

@@ -114,7 +114,7 @@ public sealed class TerminalView : FrameworkElement
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         double widest = 0;
         drawing.PushClip(new RectangleGeometry(new Rect(RenderSize)));
-        for (long line = _top; line < Math.Min(end, _top + visible + 1); line++)
+        for (long line = Math.Max(_top, first); line < Math.Min(end, _top + visible + 1); line++)
         {
             DisplayLine row = LineAt(builder, first, line);
             string text = Shown(row);
@@ -135,7 +135,14 @@ public sealed class TerminalView : FrameworkElement
         _horizontal.ViewportSize = viewport;
         _horizontal.LargeChange = viewport;
         _horizontal.SmallChange = FontSize;
-        _horizontal.Value = Math.Min(_left, _horizontal.Maximum);
+        if (_left > _horizontal.Maximum)
+        {
+            // The long lines scrolled out of view: come back so the shown ones are not left off screen.
+            _left = _horizontal.Maximum;
+            InvalidateVisual();
+        }
+
+        _horizontal.Value = _left;
     }
 
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)

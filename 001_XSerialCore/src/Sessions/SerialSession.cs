@@ -24,6 +24,7 @@ public sealed class SerialSession : IAsyncDisposable
     private CancellationTokenSource? _stop;
     private Task _run = Task.CompletedTask;
     private volatile SessionState _state;
+    private volatile bool _disposed;
     private long _rxBytes;
     private long _txBytes;
 
@@ -70,6 +71,13 @@ public sealed class SerialSession : IAsyncDisposable
 
         StatusText = $"{settings.PortName} 여는 중…";
         OpenResult result = await OpenAsync(settings, CancellationToken.None);
+        if (_disposed && result.Connection is not null)
+        {
+            // Disposed while the port was opening: nothing owns this session any more.
+            await result.Connection.DisposeAsync();
+            result = OpenResult.Fail(OpenFailureKind.Failed, "세션이 닫혔습니다.");
+        }
+
         if (result.Connection is null)
         {
             string message = FailureText(settings.PortName, result);
@@ -150,7 +158,11 @@ public sealed class SerialSession : IAsyncDisposable
         _state = SessionState.Idle;
     }
 
-    public async ValueTask DisposeAsync() => await DisconnectAsync();
+    public async ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        await DisconnectAsync();
+    }
 
     private async Task RunAsync(ISerialConnection? connection, PortInfo port, CancellationToken stop)
     {
