@@ -24,8 +24,8 @@ public sealed class SummaryLayout : INotifyPropertyChanged
     private const double CellPadding = 12;
     private const double MinWidth = 24;
     private const double FieldWidth = 44;
+    /// <summary>Starting widths, wide enough for the header titles "키", "Hz" and "경과".</summary>
     private static readonly double[] Defaults = [64, 48, 64];
-    private static readonly string[] Titles = ["키", "Hz", "경과"];
 
     private readonly double[] _widths = (double[])Defaults.Clone();
     private readonly bool[] _fixed = new bool[Defaults.Length];
@@ -46,7 +46,7 @@ public sealed class SummaryLayout : INotifyPropertyChanged
         {
             if (!_fixed[i])
             {
-                double needed = Math.Max(Measure(texts[i], dpi), Measure(Titles[i], dpi)) + CellPadding;
+                double needed = Measure(texts[i], dpi) + CellPadding;
                 if (needed > _widths[i])
                 {
                     SetWidth((SummaryColumnKind)i, needed);
