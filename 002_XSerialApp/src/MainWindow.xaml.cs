@@ -140,7 +140,11 @@ public partial class MainWindow : Window
 
         foreach (PortSessionViewModel tab in _shell.Tabs.Where(t => !views.Any(v => v.DataContext == t)))
         {
-            Views.Children.Add(new PortView { DataContext = tab });
+            // In the split view a press inside a view selects its tab, so the settings pane and the
+            // status area follow the view in use.
+            var view = new PortView { DataContext = tab };
+            view.PreviewMouseDown += (_, _) => _shell.Selected = tab;
+            Views.Children.Add(view);
         }
 
         foreach (PortView view in Views.Children)

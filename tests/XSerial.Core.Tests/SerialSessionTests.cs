@@ -17,9 +17,9 @@ public sealed class SerialSessionTests
 
     public SerialSessionTests() => _session = new SerialSession(_fake, _fake);
 
-    private static async Task Until(Func<bool> condition)
+    private static async Task Until(Func<bool> condition, int tries = 200)
     {
-        for (int i = 0; i < 200 && !condition(); i++)
+        for (int i = 0; i < tries && !condition(); i++)
         {
             await Task.Delay(25);
         }
@@ -96,6 +96,16 @@ public sealed class SerialSessionTests
         Assert.False(closing.IsCompleted);
         Assert.Equal(SessionState.Closing, _session.State);
         Assert.DoesNotContain(RecordKind.Disconnected, Kinds());
+    }
+
+    [Fact]
+    public async Task DropWhileTheCloseStallsStillLeavesConnected()
+    {
+        await _session.ConnectAsync(Settings, Port);
+        _fake.BlockClose = true;
+        _fake.Unplug("COM1");
+        await Until(() => _session.State != SessionState.Connected, tries: 40);
+        Assert.Contains("분리", _session.StatusText);
     }
 
     [Fact]

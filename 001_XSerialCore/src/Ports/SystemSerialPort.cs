@@ -1,4 +1,5 @@
 using System.IO.Ports;
+using Microsoft.Win32;
 using XSerial.Abstractions;
 
 namespace XSerial.Core.Ports;
@@ -7,9 +8,11 @@ namespace XSerial.Core.Ports;
 public sealed class SystemSerialPort : ISerialPortOpener, IPortEnumerator
 {
     public Task<IReadOnlyList<PortInfo>> ListAsync(CancellationToken cancellationToken)
-        => Task.Run<IReadOnlyList<PortInfo>>(
-            () => SerialPort.GetPortNames().Distinct().Order().Select(name => new PortInfo(name)).ToArray(),
-            cancellationToken);
+        => Task.Run<IReadOnlyList<PortInfo>>(() =>
+        {
+            Dictionary<string, string> devices = DeviceNames();
+            return SerialPort.GetPortNames().Distinct().Order().Select(name => new PortInfo(name, devices.GetValueOrDefault(name))).ToArray();
+        }, cancellationToken);
 
     public Task<OpenResult> OpenAsync(SerialSettings settings, CancellationToken cancellationToken)
         => Task.Run(() =>
@@ -50,6 +53,28 @@ public sealed class SystemSerialPort : ISerialPortOpener, IPortEnumerator
                 return OpenResult.Fail(kind, ex.Message);
             }
         }, cancellationToken);
+
+    /// <summary>
+    /// On Windows, the device each port is filed under (\Device\USBSER000, \Device\VCP0, …), so that
+    /// another device on a lost port's name is told apart; none elsewhere.
+    /// </summary>
+    private static Dictionary<string, string> DeviceNames()
+    {
+        var devices = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        if (OperatingSystem.IsWindows())
+        {
+            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM");
+            foreach (string device in key?.GetValueNames() ?? [])
+            {
+                if (key!.GetValue(device) is string port)
+                {
+                    devices.TryAdd(port, device);
+                }
+            }
+        }
+
+        return devices;
+    }
 
     private sealed class Connection : ISerialConnection
     {
@@ -92,7 +117,7 @@ public sealed class SystemSerialPort : ISerialPortOpener, IPortEnumerator
             {
                 return line();
             }
-            catch (Exception ex) when (ex is IOException or InvalidOperationException)
+            catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
             {
                 return false;
             }

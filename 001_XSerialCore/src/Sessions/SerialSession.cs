@@ -116,7 +116,7 @@ public sealed class SerialSession : IAsyncDisposable
         {
             return $"{WriteTimeout.TotalSeconds:0}초 안에 쓰기가 끝나지 않아 취소했습니다 — 흐름 제어나 다른 프로그램이 포트를 막고 있을 수 있습니다.";
         }
-        catch (Exception ex) when (ex is IOException or TimeoutException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or TimeoutException or InvalidOperationException or UnauthorizedAccessException or OperationCanceledException)
         {
             return $"보내지 못했습니다 — {ex.Message}";
         }
@@ -195,16 +195,17 @@ public sealed class SerialSession : IAsyncDisposable
             }
 
             Append(RecordKind.DeviceLost, error);
-            await CloseAsync();
-            connection = await ReconnectAsync(port, error, stop);
+            // The lost port's close can stall in the driver: the state moves on before it ends.
+            Task closing = CloseAsync();
+            connection = await ReconnectAsync(port, error, closing, stop);
         }
     }
 
     /// <summary>
-    /// Polls the enumerator until the lost device is back and opens it again; null when
-    /// auto-reconnect is off, which leaves the session idle.
+    /// Polls the enumerator until the lost device is back and opens it again once the lost
+    /// connection's close has ended; null when auto-reconnect is off, which leaves the session idle.
     /// </summary>
-    private async Task<ISerialConnection?> ReconnectAsync(PortInfo lost, string error, CancellationToken stop)
+    private async Task<ISerialConnection?> ReconnectAsync(PortInfo lost, string error, Task closing, CancellationToken stop)
     {
         SerialSettings settings = Settings!;
         string waiting = $"{lost.PortName} 장치 분리됨 — 재연결 대기";
@@ -233,6 +234,7 @@ public sealed class SerialSession : IAsyncDisposable
                     StatusText = $"{lost.PortName}에 다른 장치가 연결됨 — 원래 장치를 기다립니다";
                     break;
                 case ReconnectAction.Open:
+                    await closing.WaitAsync(stop);
                     OpenResult result = await OpenAsync(settings, stop);
                     if (result.Connection is null)
                     {
