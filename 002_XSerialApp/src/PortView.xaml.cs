@@ -39,6 +39,7 @@ public partial class PortView : UserControl
         InitializeComponent();
         Loaded += OnLoaded;
         Unloaded += (_, _) => _timer.Stop();
+        _timer.Tick += (_, _) => OnFrame();
         DataContextChanged += (_, _) => Bind();
         KeyDown += OnViewKeyDown;
     }
@@ -46,9 +47,6 @@ public partial class PortView : UserControl
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         Bind();
-        // The handler is added on every Loaded, so a view loaded more than once gets more than one
-        // OnFrame handler on the shared timer.
-        _timer.Tick += (_, _) => OnFrame();
         _timer.Start();
         if (_vm?.State == SessionState.Connected)
         {
@@ -65,6 +63,14 @@ public partial class PortView : UserControl
             return;
         }
 
+        // A view handed another session stops listening to the one it showed before.
+        if (_vm is not null)
+        {
+            Terminal.Message -= _vm.ShowMessage;
+            _vm.BuilderReset -= Terminal.ResetView;
+            _vm.PropertyChanged -= OnSessionPropertyChanged;
+        }
+
         _vm = vm;
         ViewBox.SelectedIndex = vm.HexView ? 1 : 0;
         Terminal.ShowTimestamps = vm.Timestamps;
@@ -73,14 +79,16 @@ public partial class PortView : UserControl
         Terminal.Attach(() => vm.Builder, VScroll, HScroll);
         Terminal.Message += vm.ShowMessage;
         vm.BuilderReset += Terminal.ResetView;
-        vm.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(PortSessionViewModel.ShowSummary))
-            {
-                ApplySummaryColumn();
-            }
-        };
+        vm.PropertyChanged += OnSessionPropertyChanged;
         ApplySummaryColumn();
+    }
+
+    private void OnSessionPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PortSessionViewModel.ShowSummary))
+        {
+            ApplySummaryColumn();
+        }
     }
 
     private void OnFrame()

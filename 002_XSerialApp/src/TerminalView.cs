@@ -46,16 +46,21 @@ public sealed class TerminalView : FrameworkElement
 
     public void Attach(Func<IDisplayBuilder> builder, ScrollBar vertical, ScrollBar horizontal)
     {
+        // The scroll bars are listened to once; attaching another builder only swaps the source.
+        if (_vertical is null)
+        {
+            vertical.Scroll += (_, e) => ScrollTo(e.NewValue);
+            horizontal.Scroll += (_, e) =>
+            {
+                _left = e.NewValue;
+                Refresh();
+            };
+        }
+
         _builder = builder;
         _vertical = vertical;
         _horizontal = horizontal;
         vertical.SmallChange = 1;
-        vertical.Scroll += (_, e) => ScrollTo(e.NewValue);
-        horizontal.Scroll += (_, e) =>
-        {
-            _left = e.NewValue;
-            Refresh();
-        };
         ResetView();
     }
 

@@ -408,6 +408,7 @@ public sealed class LogSummary
   public const int MaxFields = 32;
 
   private readonly Dictionary<string, LogRow> _byKey = new(StringComparer.Ordinal);
+  private readonly HashSet<string> _refused = new(StringComparer.Ordinal);
 
   /// <summary>요약 줄. 이름이 처음 나타난 순서를 유지해 표시 순서가 흔들리지 않는다.</summary>
   public ObservableCollection<LogRow> Rows { get; } = new();
@@ -426,11 +427,11 @@ public sealed class LogSummary
       row.Update(value, time, reportedHz);
       return true;
     }
-    // Once 200 keys exist, new names are counted and refused; the return value is false just as
-    // for an unparsed line.
+    // Once 200 keys exist, new names are refused and each is counted once; the return value is
+    // false just as for an unparsed line.
     if (_byKey.Count >= MaxKeys)
     {
-      DroppedKeys++;
+      if (_refused.Add(key)) DroppedKeys++;
       return false;
     }
 
@@ -456,6 +457,7 @@ public sealed class LogSummary
     // Rows are dropped without resetting their columns, so a cleared key that returns starts with
     // default widths.
     Rows.Clear();
+    _refused.Clear();
     DroppedKeys = 0;
   }
 }

@@ -188,7 +188,7 @@ public sealed class TextLineBuilder(int lineCapacity) : IDisplayBuilder
                 _current.Length = _cursor;
                 break;
             case 1:
-                for (int index = 0; index < Math.Min(_cursor, _current.Length); index++)
+                for (int index = 0; index < Math.Min(_cursor + 1, _current.Length); index++)
                 {
                     _current[index] = ' ';
                 }
