@@ -414,7 +414,7 @@ public sealed class LogSummary
   public ObservableCollection<LogRow> Rows { get; } = new();
 
   /// <summary><see cref="MaxKeys"/> 제한에 걸려 만들지 못한 이름의 수.</summary>
-  public int DroppedKeys { get; private set; }
+  public int DroppedKeys => _refused.Count;
 
   /// <summary>줄을 받아 요약에 반영한다. 요약 대상이 된 줄이면 true.</summary>
   public bool Ingest(string line, DateTimeOffset time)
@@ -431,7 +431,7 @@ public sealed class LogSummary
     // false just as for an unparsed line.
     if (_byKey.Count >= MaxKeys)
     {
-      if (_refused.Add(key)) DroppedKeys++;
+      _refused.Add(key);
       return false;
     }
 
@@ -458,6 +458,5 @@ public sealed class LogSummary
     // default widths.
     Rows.Clear();
     _refused.Clear();
-    DroppedKeys = 0;
   }
 }
