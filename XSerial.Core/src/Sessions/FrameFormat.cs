@@ -4,11 +4,11 @@ namespace XSerial.Core.Sessions;
  
 /// <summary>
 /// 단일 포트에 부착된 모든 탭에서 우연히 달라지지 않도록, 데이터 형식 문자열은 확정 시점에
-/// 부착된 모든 탭에 동일하게 전파해 탭별 해석을 막는다(설계서 §5.1, §6.4).
+/// 부착된 모든 탭에 동일하게 전파해 탭별 해석을 막는다.
 /// </summary>
 public static class FrameFormat
 {
-    /// <summary>설정 대화상자의 데이터 형식 드롭다운 옵션(설계서 §5.5).</summary>
+    /// <summary>설정 대화상자의 데이터 형식 드롭다운 옵션.</summary>
     public static readonly string[] Common = ["8N1", "8E1", "8O1", "8N2", "7E1", "7O1", "7N1", "7E2"];
  
     /// <summary>"8N1" 등을 해석한다. 지원 범위는 데이터 비트 5–8, 패리티 None/Odd/Even/Mark/Space, 정지 비트 1/1.5/2.</summary>

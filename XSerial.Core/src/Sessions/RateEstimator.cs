@@ -1,7 +1,7 @@
 namespace XSerial.Core.Sessions;
  
 /// <summary>
-/// 실제 입출력 바이트의 최근 이동 평균 속도(설계서 §5.9, §12). 끊김 구간은 새 표본이 없으므로
+/// 실제 입출력 바이트의 최근 이동 평균 속도. 끊김 구간은 새 표본이 없으므로
 /// 구간이 창에서 밀려나며 속도가 0으로 떨어진다(수신 없음은 오판이 아니다).
 /// </summary>
 public sealed class RateEstimator

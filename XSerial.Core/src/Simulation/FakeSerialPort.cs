@@ -4,7 +4,7 @@ using XSerial.Abstractions;
 namespace XSerial.Core.Simulation;
  
 /// <summary>
-/// 하드웨어 없이 끊김·드립 데이터·연속 펌프를 재현하는 시뮬레이터(설계서 §4.2, §19.2).
+/// 하드웨어 없이 끊김·드립 데이터·연속 펌프를 재현하는 시뮬레이터.
 /// 제품 경로와 동일하게 IPortEnumerator / ISerialPortOpener 를 구현하며 실장치 드라이버에 의존하지 않는다.
 /// </summary>
 public sealed class FakeSerialPort : ISerialPortOpener, IPortEnumerator

@@ -3,7 +3,7 @@ using System.Text;
 namespace XSerial.Core.Text;
  
 /// <summary>
-/// TERM_TEXT 모드용 점진적 UTF-8 해석기. UTF-8 다중 바이트열이 패킷 경계에서 잘려 도착해도
+/// 텍스트 보기용 점진적 UTF-8 해석기. UTF-8 다중 바이트열이 패킷 경계에서 잘려 도착해도
 /// 바이트를 저장했다가 이어 붙여 완성한 뒤에 그린다. 불완전하거나 잘못된 UTF-8 바이트는
 /// 손실 없이 \xNN 으로 표시한다.
 /// </summary>
