@@ -507,8 +507,7 @@ public sealed class PortSessionViewModel : INotifyPropertyChanged, IAsyncDisposa
 
     private IDisplayBuilder NewBuilder()
     {
-        IDisplayBuilder builder = HexView ? new HexRowBuilder(LineCapacity) : new TextLineBuilder(LineCapacity);
-        return builder;
+        return HexView ? new HexRowBuilder(LineCapacity) : new TextLineBuilder(LineCapacity);
     }
 
     private void SetMessage(string text, bool isError)

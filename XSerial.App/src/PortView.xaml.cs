@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using XSerial.Core.Display;
 using XSerial.Core.Sessions;
-using Keys = System.Windows.Input.Key;
 
 public partial class PortView : UserControl
 {
@@ -115,7 +114,7 @@ public partial class PortView : UserControl
     {
         // Enter pressed elsewhere in the view only moves focus to the send box; Enter inside the
         // box is handled by OnSendKeyDown.
-        if (e.Handled || e.Key != Keys.Enter || SendBox.IsKeyboardFocusWithin)
+        if (e.Handled || e.Key != Key.Enter || SendBox.IsKeyboardFocusWithin)
         {
             return;
         }
@@ -252,17 +251,17 @@ public partial class PortView : UserControl
     {
         switch (e.Key)
         {
-            case Keys.Enter:
+            case Key.Enter:
                 e.Handled = true;
                 await SendAsync();
                 break;
             // Up stops at the oldest entry (index 0) rather than wrapping.
-            case Keys.Up when _history.Count > 0:
+            case Key.Up when _history.Count > 0:
                 e.Handled = true;
                 _historyIndex = Math.Max(0, _historyIndex - 1);
                 ShowHistory();
                 break;
-            case Keys.Down when _history.Count > 0:
+            case Key.Down when _history.Count > 0:
                 e.Handled = true;
                 // Down may reach _history.Count, which ShowHistory shows as an empty line.
                 _historyIndex = Math.Min(_history.Count, _historyIndex + 1);

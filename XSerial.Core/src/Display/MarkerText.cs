@@ -19,10 +19,10 @@ public static class MarkerText
         };
 
         // Marker data is optional detail; an empty payload adds no separator.
-        string closingDetail = record.Data.Length == 0
+        string detail = record.Data.Length == 0
             ? string.Empty
             : " · " + Encoding.UTF8.GetString(record.Data);
 
-        return $"── {meaning} {time}{closingDetail} ──";
+        return $"── {meaning} {time}{detail} ──";
     }
 }
