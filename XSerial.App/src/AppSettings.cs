@@ -48,16 +48,15 @@ public static class AppSettingsFile
         {
             if (!File.Exists(PathName))
                 return (new AppSettings(), null);
-            string text = File.ReadAllText(PathName);
+            using JsonDocument document = JsonDocument.Parse(File.ReadAllText(PathName));
             // A file containing only the literal null deserializes to null and falls back to
             // defaults here.
-            AppSettings settings = JsonSerializer.Deserialize<AppSettings>(text, Json) ?? new AppSettings();
+            AppSettings settings = document.Deserialize<AppSettings>(Json) ?? new AppSettings();
             // A saved empty tab list is kept as it is, with its layout.
-            using JsonDocument document = JsonDocument.Parse(text);
             if (settings.Tabs.Length != 0 || document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("Tabs", out _))
                 return (settings, null);
             // 탭 목록이 없으면 단일 탭 형식으로 저장된 파일로 보고 다시 읽는다.
-            PortTabSettings? single = JsonSerializer.Deserialize<PortTabSettings>(text, Json);
+            PortTabSettings? single = document.Deserialize<PortTabSettings>(Json);
             // Any JSON object here deserializes to a non-null tab with defaults for absent fields.
             // So a file without a Tabs list, even "{}", always yields exactly one tab.
             return (single is null ? settings : new AppSettings { Tabs = [single] }, null);
